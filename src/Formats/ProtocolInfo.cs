@@ -14,7 +14,7 @@ namespace MediaController.Formats
         /// "http-get:*:application/x-flac:*, 
         /// InterleavedRTP:*:*:`x-rtp:dlna-org;interleaved-rtp:audio/L16;h_rate=44100;ch_nomber=2:DLNA.ORG_PN=LPCM:*"
         /// </summary>
-        private static Regex formatExpression = new Regex(@"(DLNA.PN=[A-Z0-9_]+)", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
+        private static Regex formatExpression = new Regex(@"(DLNA.ORG_PN=[A-Z0-9_]+)", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
 
         /// <summary>
         /// The Format this Protocol Info describes. Might be * since the list itself can have wild chars.

@@ -166,8 +166,9 @@ namespace MediaController.MediaRenderer
                 createControlError();
             if (IsValid() && item.LibraryContainer.Server.IsValid())
             {
-                // The position is read before pausing; its return value is not used here.
-                Control.GetCurrentTrackPosition(item);
+                // The position is read before pausing and kept on the item, so that Resume seeks
+                // back to it.
+                item.CurrentPosition = Control.GetCurrentTrackPosition(item);
                 return Control.Pause(item);
             }
             return false;

@@ -585,6 +585,8 @@ namespace MediaController.MediaRenderer
                             metadata = string.Empty;
                         }
 
+                        SanitizeMetadata(ref metadata, new List<Resolution> { selectedResolution });
+
                         try
                         {                            
                             Logger.Log(LogLevel.INFO, "SetAVTransportURI {0}, {1}",
