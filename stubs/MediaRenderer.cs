@@ -1,12 +1,12 @@
 // Stand-in for the renderer part of the Windows COM library UPNPAVTOOLKITlib: the connection
 // manager, rendering control and transport of a stand-in renderer, with only the members that the
 // project calls. Each prepared connection is an instance with its own volume, mute, transport state
-// and position; changes reach the advised event sinks on a worker thread.
+// and position; changes reach the advised event sinks in order on a worker thread.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -75,17 +75,23 @@ namespace UPNPAVTOOLKITlib
             TimeSpan now = Position;
             State = state;
             Position = state == "STOPPED" ? TimeSpan.Zero : now;
-            Notify(TransportSinks, s => s.OnStateChangedString("TransportState", State));
             string actions = Actions;
+            Notify(TransportSinks, s => s.OnStateChangedString("TransportState", state));
             Notify(TransportSinks, s => s.OnStateChangedString("CurrentTransportActions", actions));
         }
+
+        /// <summary>Events are sent one after another, in the order of the changes.</summary>
+        static Task events = Task.FromResult(0);
 
         internal static void Notify(List<IEventSink2> sinks, Action<IEventSink2> send)
         {
             lock (sinks)
             {
                 foreach (IEventSink2 sink in sinks)
-                    ThreadPool.QueueUserWorkItem(_ => send(sink));
+                {
+                    lock (typeof(RendererInstance))
+                        events = events.ContinueWith(_ => send(sink));
+                }
             }
         }
 
