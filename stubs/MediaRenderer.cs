@@ -110,8 +110,7 @@ namespace UPNPAVTOOLKITlib
         {
             if (Renderer == null)
                 throw new COMException("The service is not bound to a renderer");
-            RendererInstance instance = UPNPLib.StandInDevice.Of(Renderer).Instance(id);
-            return instance;
+            return UPNPLib.StandInDevice.Of(Renderer).Instance(id);
         }
 
         public void Advise(int instanceId, IEventSink2 sink)
@@ -131,30 +130,36 @@ namespace UPNPAVTOOLKITlib
         internal abstract List<IEventSink2> Sinks(RendererInstance instance);
     }
 
-    public class AVConnectionManagerClass : RendererService
+    public class AVConnectionManagerClass
     {
+        UPNPLib.StandInDevice renderer;
+
+        /// <summary>Binds the connection manager, the transport and the rendering control to the renderer.</summary>
         public void Init(IUPnPDevice pRenderer, IUPnPDevice pServer, AVTransportClass pTransport, RenderingControlClass pRenderingControl)
         {
-            Renderer = UPNPLib.StandInDevice.Of(pRenderer);
-            pTransport.Renderer = Renderer;
-            pRenderingControl.Renderer = Renderer;
+            renderer = UPNPLib.StandInDevice.Of(pRenderer);
+            pTransport.Renderer = renderer;
+            pRenderingControl.Renderer = renderer;
         }
 
         public void GetProtocolInfo(ref string pbstrSource, ref string pbstrSink)
         {
             pbstrSource = string.Empty;
-            pbstrSink = UPNPLib.StandInDevice.Of(Renderer).Sink;
+            pbstrSink = Renderer().Sink;
         }
 
+        /// <summary>Hands out a new instance, whose id serves the connection, the transport and the rendering control.</summary>
         public void PrepareForConnection(string bstrRemoteProtocolInfo, string bstrPeerConnectionManager, int lPeerConnectionID, string bstrDirection,
             ref int plConnectionID, ref int plAVTransportID, ref int plRcsID)
         {
-            plConnectionID = plAVTransportID = plRcsID = UPNPLib.StandInDevice.Of(Renderer).AddInstance();
+            plConnectionID = plAVTransportID = plRcsID = Renderer().AddInstance();
         }
 
-        internal override List<IEventSink2> Sinks(RendererInstance instance)
+        UPNPLib.StandInDevice Renderer()
         {
-            throw new COMException("The connection manager has no events");
+            if (renderer == null)
+                throw new COMException("The connection manager is not initialised");
+            return UPNPLib.StandInDevice.Of(renderer);
         }
     }
 

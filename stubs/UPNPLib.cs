@@ -32,7 +32,7 @@ namespace UPNPLib
 
     public class UPnPService
     {
-        public UPnPService(string type)
+        internal UPnPService(string type)
         {
             ServiceTypeIdentifier = type;
         }
@@ -44,7 +44,7 @@ namespace UPNPLib
     {
         readonly List<UPnPService> services;
 
-        public UPnPServices(List<UPnPService> services)
+        internal UPnPServices(List<UPnPService> services)
         {
             this.services = services;
         }

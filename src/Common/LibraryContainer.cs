@@ -1,5 +1,4 @@
 using System;
-using System.Xml.Serialization;
 using MediaController.MediaServer;
 using UPNPAVTOOLKITlib;
 
@@ -17,10 +16,8 @@ namespace MediaController.Common
             Id = obj.Id;
         }
 
-        [XmlIgnore]
         public Server Server { get; set; }
 
-        [XmlIgnore]
         public IUPnPObject InternalObject { get; set; }
 
         /// <summary>

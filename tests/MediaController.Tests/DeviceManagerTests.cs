@@ -32,13 +32,19 @@ namespace MediaController.Tests
             }
         }
 
-        [Fact]
-        public void ServerManagerFindsKeepsAndDropsMediaServers()
+        ServerManager FindServers()
         {
             var manager = new ServerManager();
             manager.Observers.Add(this);
             manager.FindServers();
             Assert.True(searchComplete.WaitOne(10000));
+            return manager;
+        }
+
+        [Fact]
+        public void ServerManagerFindsKeepsAndDropsMediaServers()
+        {
+            ServerManager manager = FindServers();
             Assert.Equal(new[] { "added uuid:server-a Server A", "added uuid:server-b Server B", "added uuid:server-silent Silent Server", "added uuid:server-big " }, TakeEvents());
 
             Assert.True(manager.Present("uuid:server-a"));
@@ -73,10 +79,7 @@ namespace MediaController.Tests
         [Fact]
         public void ServerManagerDropsAPresentServerThatNoLongerAnswers()
         {
-            var manager = new ServerManager();
-            manager.Observers.Add(this);
-            manager.FindServers();
-            Assert.True(searchComplete.WaitOne(10000));
+            ServerManager manager = FindServers();
             TakeEvents();
 
             Assert.Null(manager.GetActiveByUDN("uuid:server-silent"));
