@@ -82,6 +82,7 @@ namespace UPNPAVTOOLKITlib
 
         /// <summary>Events are sent one after another, in the order of the changes.</summary>
         static Task events = Task.FromResult(0);
+        static readonly object sending = new object();
 
         internal static void Notify(List<IEventSink2> sinks, Action<IEventSink2> send)
         {
@@ -89,7 +90,7 @@ namespace UPNPAVTOOLKITlib
             {
                 foreach (IEventSink2 sink in sinks)
                 {
-                    lock (typeof(RendererInstance))
+                    lock (sending)
                         events = events.ContinueWith(_ => send(sink));
                 }
             }
