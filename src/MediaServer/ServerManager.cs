@@ -56,7 +56,7 @@ namespace MediaController.MediaServer
             {
                 ServerMap.TryGetValue(udn, out server);
             }
-            if (server != null && !CheckAccess(udn))
+            if (server != null && !Helper.IsDeviceAccessible(server.InternalDevice))
             {
                 ReportRemoval(server);
                 return null;
