@@ -92,7 +92,7 @@ namespace MediaController.MediaServer
             try
             {
                 // Load the Resource file.
-                System.Windows.Resources.StreamResourceInfo info = Application.GetResourceStream(new Uri("pack://application:,,,/Resources/Containers.xml"));
+                System.Windows.Resources.StreamResourceInfo info = Application.GetResourceStream(new Uri("pack://application:,,,/MediaController;component/Resources/Containers.xml"));
                 XmlTextReader textReader = new XmlTextReader(info.Stream);
                 // No external entities or DTDs are fetched while reading the resource.
                 textReader.XmlResolver = null;

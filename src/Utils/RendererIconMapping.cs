@@ -31,10 +31,10 @@ namespace MediaController.Utils
             XmlReader xmlReader = null;
             // The built-in default is set before the try, so a missing or broken mapping file
             // still leaves an icon.
-            defaultImage = new BitmapImage(new Uri("pack://application:,,,/Resources/TV_Icon.png"));
+            defaultImage = new BitmapImage(new Uri("pack://application:,,,/MediaController;component/Resources/TV_Icon.png"));
             try
             {
-                StreamResourceInfo info = Application.GetResourceStream(new Uri("pack://application:,,,/Resources/RendererIconMapping.xml"));
+                StreamResourceInfo info = Application.GetResourceStream(new Uri("pack://application:,,,/MediaController;component/Resources/RendererIconMapping.xml"));
                 XmlTextReader textReader = new XmlTextReader(info.Stream);
                 // With no resolver, external DTDs and entities in the mapping file are not
                 // fetched.
