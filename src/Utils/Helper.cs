@@ -82,11 +82,12 @@ namespace MediaController.Utils
         }
 
         /// <summary>
-        /// Undoes the XML escaping that some servers leave in their resource URLs, e.g. "&amp;amp;".
+        /// Undoes the XML escaping that some servers leave in their resource URLs, e.g. "&amp;amp;",
+        /// and keeps the URL's own escapes, e.g. "%20", as a renderer must be sent them.
         /// </summary>
-        public static Uri UrlCleanup(Uri url)
+        public static string UrlCleanup(Uri url)
         {
-            return new Uri(WebUtility.HtmlDecode(url.OriginalString));
+            return WebUtility.HtmlDecode(url.OriginalString);
         }
 
         /// <summary>
