@@ -32,15 +32,15 @@ namespace MediaController.Formats
         }
 
         /// <summary>
-        /// Protocol, network and content format must be equal or '*'; the fourth field compares
-        /// the DLNA profiles.
+        /// Protocol, network and content format (see ContentType) must be equal or '*'; the fourth
+        /// field compares the DLNA profiles.
         /// </summary>
         private static Resolution.ProtocolInfoSubstring Match(ProtocolInfo resource, ProtocolInfo sink)
         {
             string[] have = resource.OriginalString.Split(new[] { ':' }, 4);
             string[] want = sink.OriginalString.Split(new[] { ':' }, 4);
             int part = 0;
-            while (part < 3 && part < have.Length && part < want.Length && FieldMatches(have[part], want[part]))
+            while (part < 3 && part < have.Length && part < want.Length && FieldMatches(part == 2 ? ContentType(have[2], want[2]) : have[part], want[part]))
             {
                 part++;
             }
@@ -49,6 +49,15 @@ namespace MediaController.Formats
                 part++;
             }
             return (Resolution.ProtocolInfoSubstring)part;
+        }
+
+        /// <summary>
+        /// A sink content format without parameters accepts the same type with any parameters:
+        /// "audio/L16" accepts "audio/L16;rate=44100;channels=2". One with parameters compares whole.
+        /// </summary>
+        private static string ContentType(string resource, string sink)
+        {
+            return sink.Contains(";") ? resource : resource.Split(';')[0];
         }
 
         private static bool FieldMatches(string a, string b)

@@ -42,6 +42,9 @@ namespace MediaController.Tests
             string sink = "http-get:*:audio/mpeg:DLNA.ORG_PN=MP3, http-get:*:audio/L16:*";
             Assert.Equal(Mp3, selector.GetBestResolutionForDMP(sink, Song(Mp3X, "http-get:*:audio/x-ms-wma:*", Mp3)).Protocol);
             Assert.Equal(Lpcm, selector.GetBestResolutionForDMP(sink, Song(Lpcm + ";DLNA.ORG_OP=01", Mp3)).Protocol.Replace(";DLNA.ORG_OP=01", string.Empty));
+            string lpcm44 = "http-get:*:audio/L16;rate=44100;channels=2:DLNA.ORG_PN=LPCM";
+            Assert.Equal(lpcm44, selector.GetBestResolutionForDMP(Lpcm, Song(Mp3, lpcm44)).Protocol);
+            Assert.Throws<StandardErrorException>(() => selector.GetBestResolutionForDMP("http-get:*:audio/L16;rate=48000:*", Song(lpcm44)));
 
             var e = Assert.Throws<StandardErrorException>(() => selector.GetBestResolutionForDMP(sink, Song(Mp3X, "rtsp-rtp-udp:*:audio/mpeg:*")));
             Assert.Equal(StandardError.FormatNotSupported, e.Error);
