@@ -1,11 +1,13 @@
 // Stand-in for the renderer part of the Windows COM library UPNPAVTOOLKITlib: the connection
 // manager, rendering control and transport of a stand-in renderer, with only the members that the
-// project calls. Each prepared connection is an instance with its own volume, mute, transport state
-// and position; changes reach the advised event sinks in order on a worker thread.
+// project calls. Volume and mute belong to the renderer; each prepared connection is an instance
+// with its own transport state and a position that stops the track at its duration. Changes reach
+// the advised event sinks in order on a worker thread.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
@@ -22,14 +24,13 @@ namespace UPNPAVTOOLKITlib
     /// <summary>The state of one connection on a stand-in renderer.</summary>
     internal class RendererInstance
     {
-        internal ushort Volume = 50;
-        internal bool Mute;
         internal string State = "NO_MEDIA_PRESENT";
         internal string Uri = string.Empty;
         internal string Metadata = string.Empty;
         internal TimeSpan Duration;
         TimeSpan position;
         DateTime playingSince;
+        Timer end;
         internal readonly List<IEventSink2> TransportSinks = new List<IEventSink2>();
         internal readonly List<IEventSink2> RenderingSinks = new List<IEventSink2>();
 
@@ -46,7 +47,27 @@ namespace UPNPAVTOOLKITlib
             {
                 position = value;
                 playingSince = DateTime.UtcNow;
+                EndAtDuration();
             }
+        }
+
+        /// <summary>While playing, a track that reaches its duration stops, as on Stop.</summary>
+        void EndAtDuration()
+        {
+            if (end != null)
+                end.Dispose();
+            end = null;
+            if (State != "PLAYING" || Duration <= TimeSpan.Zero)
+                return;
+            Timer timer = null;
+            timer = end = new Timer(_ =>
+            {
+                lock (this)
+                {
+                    if (end == timer)
+                        SetState("STOPPED");
+                }
+            }, null, Duration > position ? Duration - position : TimeSpan.Zero, Timeout.InfiniteTimeSpan);
         }
 
         internal string Actions
@@ -171,27 +192,27 @@ namespace UPNPAVTOOLKITlib
             RendererInstance instance = Instance(ulInstanceID);
             if (uiVolume > 100)
                 throw new COMException("Volume out of range " + uiVolume);
-            lock (instance)
-                instance.Volume = uiVolume;
+            Renderer.Volume = uiVolume;
             RendererInstance.Notify(instance.RenderingSinks, s => s.OnStateChangedLongWithChannel("Volume", bstrChannel, uiVolume));
         }
 
         public void GetVolume(uint ulInstanceID, string bstrChannel, ref ushort puiVolume)
         {
-            puiVolume = Instance(ulInstanceID).Volume;
+            Instance(ulInstanceID);
+            puiVolume = Renderer.Volume;
         }
 
         public void SetMute(uint ulInstanceID, string bstrChannel, bool fMute)
         {
             RendererInstance instance = Instance(ulInstanceID);
-            lock (instance)
-                instance.Mute = fMute;
+            Renderer.Mute = fMute;
             RendererInstance.Notify(instance.RenderingSinks, s => s.OnStateChangedLongWithChannel("Mute", bstrChannel, fMute ? 1 : 0));
         }
 
         public void GetMute(uint ulInstanceID, string bstrChannel, ref bool pfMute)
         {
-            pfMute = Instance(ulInstanceID).Mute;
+            Instance(ulInstanceID);
+            pfMute = Renderer.Mute;
         }
 
         internal override List<IEventSink2> Sinks(RendererInstance instance)

@@ -1,7 +1,8 @@
 // Stand-in for the devices on the network: the renderers and media servers of the XML file that the
 // environment variable UPNP_DEVICES names, read again at each find. There is one object per UDN in
 // a process. A device that answers listens on a free TCP port of 127.0.0.1, which its description
-// URL names; a device with answers="false" is found, but refuses connections and actions.
+// URL names; a device with answers="false" is found, but refuses connections and actions until it
+// answers again on the same port.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,11 +17,14 @@ namespace UPNPLib
     {
         static readonly Dictionary<string, StandInDevice> devices = new Dictionary<string, StandInDevice>();
 
-        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         readonly int port;
         bool listening;
         List<XElement> objects = new List<XElement>();
         readonly Dictionary<int, UPNPAVTOOLKITlib.RendererInstance> instances = new Dictionary<int, UPNPAVTOOLKITlib.RendererInstance>();
+        /// <summary>The renderer's volume and mute, which every connection shares.</summary>
+        internal ushort Volume = 50;
+        internal bool Mute;
 
         StandInDevice(string udn)
         {
@@ -99,6 +103,9 @@ namespace UPNPLib
                 bool answers = (bool?)e.Attribute("answers") ?? true;
                 if (answers && !listening)
                 {
+                    // Listens again on the port that the description URL names.
+                    listener = new TcpListener(IPAddress.Loopback, port);
+                    listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     listener.Start();
                     Accept();
                 }
@@ -112,6 +119,7 @@ namespace UPNPLib
 
         void Accept()
         {
+            TcpListener listener = this.listener;
             listener.BeginAcceptTcpClient(result =>
             {
                 try
