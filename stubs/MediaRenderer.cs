@@ -67,7 +67,7 @@ namespace UPNPAVTOOLKITlib
                     if (end == timer)
                         SetState("STOPPED");
                 }
-            }, null, Duration > position ? Duration - position : TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+            }, null, Duration - position, Timeout.InfiniteTimeSpan);
         }
 
         internal string Actions
