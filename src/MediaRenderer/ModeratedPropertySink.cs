@@ -40,7 +40,7 @@ namespace MediaController.MediaRenderer
             // The timer is one-shot per burst; only SetValue starts it again.
             _timer.Stop();
 
-            if( false == _value.Equals( _newValue ) )
+            if( false == Equals( _value, _newValue ) )
             {
                 _value = _newValue;
 
@@ -55,7 +55,9 @@ namespace MediaController.MediaRenderer
 
         public void SetValue( T val )
         {
-            if ((val == null && _value == null) || (val.Equals(_newValue)))
+            // _newValue holds the last value set, published or pending; a null value is compared
+            // without calling a method on it.
+            if ((val == null && _value == null) || Equals(val, _newValue))
             {
                 return;
             }
@@ -64,7 +66,7 @@ namespace MediaController.MediaRenderer
             {
                 this.fFirstValueChange = false;
 
-                _value = val;
+                _value = _newValue = val;
 
                 // Updates UI immediately at the very first time.
                 PropertyChanged(this, new PropertyChangedEventArgs("Value"));

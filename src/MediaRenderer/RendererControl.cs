@@ -300,6 +300,9 @@ namespace MediaController.MediaRenderer
                 {
                     throw new StandardErrorException(StandardError.Play);
                 }
+
+                // A connect that completed with an error, such as a refused connection, throws here.
+                socket.EndConnect(result);
             }
             catch (Exception)
             {
@@ -413,10 +416,9 @@ namespace MediaController.MediaRenderer
                 }
                 catch
                 {
-                    return false;
+                    return null;
                 }
             }
-            // Null only when not initialised.
             return null;
         }
 
@@ -948,7 +950,7 @@ namespace MediaController.MediaRenderer
 
 
                 transport.GetCurrentTransportActions((uint)transportInstanceId, ref currentActions);
-                this.renderer.Update("TransportActions", currentActions);
+                this.renderer.Update("CurrentTransportActions", currentActions);
 
                 eventsAttached = true;
             }

@@ -26,7 +26,7 @@ namespace MediaController.MediaRenderer
 
         /// <summary>
         /// Synchronous lookup; the renderer it builds has no RendererManager, Control or model
-        /// fields set, and it is stored without taking the map lock.
+        /// fields set, and it is stored under the map lock.
         /// </summary>
         public Renderer FindByUDN(string udn)
         {
@@ -47,7 +47,10 @@ namespace MediaController.MediaRenderer
 
 
                 // Indexer assignment replaces any existing entry for the same UDN.
-                RendererMap[d.UniqueDeviceName] = renderer;
+                lock (RendererMap)
+                {
+                    RendererMap[d.UniqueDeviceName] = renderer;
+                }
                 return renderer;
             }            
             return null;
@@ -153,7 +156,7 @@ namespace MediaController.MediaRenderer
                                 InternalDevice = (UPNPAVTOOLKITlib.IUPnPDevice)pDevice,
                                 UniqueDeviceName = Device.UniqueDeviceName,
                                 Name = Device.FriendlyName, 
-                                Description = Device.ModelName,
+                                Description = Device.Description,
                                 Manufacturer = Device.ManufacturerName,
                                 ModelName = Device.ModelName,
                                 ModelNumber = Device.ModelNumber,

@@ -239,6 +239,9 @@ namespace MediaController.MediaServer
                             items.Add(new LibraryContainer(this, DestinationObject));
                         }
                     }
+
+                    // Releases the per-page COM collection once its objects have been wrapped.
+                    Marshal.ReleaseComObject(DestinationObjectList);
                 }
 
                 items.Sort(SortContainerByName);
@@ -295,16 +298,24 @@ namespace MediaController.MediaServer
                     }
 
                     var DestinationObjectList = new UPnPObjectCollectionClass();
-                    DestinationObjectList.Init(Utils.SanitizeDIDLLiteString(containerListResult));
-
-                    // Only the single fetched item is checked; if the validator rejects it, null
-                    // is returned without looking further.
-                    foreach (IUPnPObject DestinationObject in DestinationObjectList)
+                    try
                     {
-                        if (ContainerValidator.FromServer(InternalDevice).IsValid(DestinationObject.Id))
+                        DestinationObjectList.Init(Utils.SanitizeDIDLLiteString(containerListResult));
+
+                        // Only the single fetched item is checked; if the validator rejects it, null
+                        // is returned without looking further.
+                        foreach (IUPnPObject DestinationObject in DestinationObjectList)
                         {
-                            return new LibraryContainer(this, DestinationObject);
+                            if (ContainerValidator.FromServer(InternalDevice).IsValid(DestinationObject.Id))
+                            {
+                                return new LibraryContainer(this, DestinationObject);
+                            }
                         }
+                    }
+                    finally
+                    {
+                        // The COM collection is released on every path, the return above included.
+                        Marshal.ReleaseComObject(DestinationObjectList);
                     }
                 }
                 catch (SystemException ser)
@@ -427,6 +438,9 @@ namespace MediaController.MediaServer
                             items.Add(new LibraryContainer(this, DestinationObject));
                         }
                     }
+
+                    // Releases the per-page COM collection once its objects have been wrapped.
+                    Marshal.ReleaseComObject(DestinationObjectList);
                 }
 
                 items.Sort(SortContainerByName);
@@ -485,11 +499,18 @@ namespace MediaController.MediaServer
         {
             if (!this.disposed)
             {
+                // The cached content directory is bound to the device, so it is released first.
+                if (ContentDirectory != null)
+                {
+                    Marshal.ReleaseComObject(ContentDirectory);
+                }
+
                 if (InternalDevice != null)
                 {
                     Marshal.ReleaseComObject(InternalDevice);
                 }
 
+                ContentDirectory = null;
                 InternalDevice = null;
                 this.disposed = true;
             }

@@ -180,31 +180,29 @@ namespace MediaController.MediaServerAggregation
         /// </summary>
         public void StartAggregation(Server server)
         {
+            // The running list and the queue are checked and changed under one lock. This keeps two
+            // callers from both passing the checks for the same server, or both seeing the list
+            // empty and starting two workers.
             lock (threadList)
             {
                 if (threadList.FirstOrDefault(ts => ts.MyServer.UniqueDeviceName.Equals(server.UniqueDeviceName)) != null)
                 {
                     return;
                 }
-            }
 
-            if (singleThreadMode == true)
-            {
-                lock (threadQueue)
+                if (singleThreadMode == true)
                 {
-                    if (threadQueue.FirstOrDefault(ts => ts.MyServer.UniqueDeviceName.Equals(server.UniqueDeviceName)) != null)
+                    lock (threadQueue)
                     {
-                        return;
+                        if (threadQueue.FirstOrDefault(ts => ts.MyServer.UniqueDeviceName.Equals(server.UniqueDeviceName)) != null)
+                        {
+                            return;
+                        }
                     }
                 }
-            }
 
-            ThreadInfo ti = CreateThreadInfo(server);
+                ThreadInfo ti = CreateThreadInfo(server);
 
-            // The running list is checked and changed under one lock. This keeps two callers from
-            // both seeing it empty and starting two workers.
-            lock (threadList)
-            {
                 if ((singleThreadMode == true) &&
                     (threadList.Count > 0))
                 {
@@ -756,29 +754,32 @@ namespace MediaController.MediaServerAggregation
                     ti.MyThread = null;
                     ti = null;
                 }
-            }
 
-            if (singleThreadMode == true)
-            {
-                lock (threadQueue)
+                // The next entry joins the running list under the same lock, and only while no
+                // other worker runs, so at most one scan is active at a time.
+                if ((singleThreadMode == true) &&
+                    (threadList.Count == 0))
                 {
-                    // Skips queued entries whose server is null or no longer valid. If the queue
-                    // runs dry, ti ends as null and nothing is started.
-                    do
+                    lock (threadQueue)
                     {
-                        ti = null;
-                        if (threadQueue.Count <= 0)
+                        // Skips queued entries whose server is null or no longer valid. If the queue
+                        // runs dry, ti ends as null and nothing is started.
+                        do
                         {
-                            break;
-                        }
-                        ti = threadQueue.Dequeue();
-                    } while ((ti.MyServer == null) ||
-                            (ti.MyServer.IsValid() == false));
+                            ti = null;
+                            if (threadQueue.Count <= 0)
+                            {
+                                break;
+                            }
+                            ti = threadQueue.Dequeue();
+                        } while ((ti.MyServer == null) ||
+                                (ti.MyServer.IsValid() == false));
 
-                    if (ti != null)
-                    {
-                        threadList.Add(ti);
-                        StartThread(ti);
+                        if (ti != null)
+                        {
+                            threadList.Add(ti);
+                            StartThread(ti);
+                        }
                     }
                 }
             }

@@ -106,8 +106,11 @@ namespace MediaController.MediaServerAggregation
         /// </summary>
         public List<LibraryContainer> GetMusicItem()
         {
-            // Filters the list without taking the lock on Items.
-            return Items.Where(lc => lc.IsMusicItem).ToList();
+            // Filters the list under the lock on Items, so an item added meanwhile waits.
+            lock (Items)
+            {
+                return Items.Where(lc => lc.IsMusicItem).ToList();
+            }
         }
 
         /// <summary>
@@ -115,7 +118,10 @@ namespace MediaController.MediaServerAggregation
         /// </summary>
         public List<LibraryContainer> GetVideoItem()
         {
-            return Items.Where(lc => lc.IsVideoItem).ToList();
+            lock (Items)
+            {
+                return Items.Where(lc => lc.IsVideoItem).ToList();
+            }
         }
 
         /// <summary>
@@ -123,7 +129,10 @@ namespace MediaController.MediaServerAggregation
         /// </summary>
         public List<LibraryContainer> GetPhotoItem()
         {
-            return Items.Where(lc => lc.IsPhotoItem).ToList();
+            lock (Items)
+            {
+                return Items.Where(lc => lc.IsPhotoItem).ToList();
+            }
         }
 
         /// <summary>
@@ -299,10 +308,15 @@ namespace MediaController.MediaServerAggregation
         /// <param name="item">item to be added</param>
         private bool AddUniqueItem(LibraryContainer item)
         {
-            if( UniqueItem(item) )
+            // The check and the insert share the lock on Items, so two threads cannot both add the
+            // same tag.
+            lock (Items)
             {
-                AddItemToLibrary(item);
-                return true;
+                if( UniqueItem(item) )
+                {
+                    AddItemToLibrary(item);
+                    return true;
+                }
             }
             return false;
         }
@@ -321,7 +335,7 @@ namespace MediaController.MediaServerAggregation
                 Items.Insert(++lastFindItemIndex, item);
             }
 
-            // The event is raised outside the lock.
+            // The event is raised outside this lock; for a unique add it runs inside AddUniqueItem's.
             if (ItemAdded != null)
                 ItemAdded(this, new LibraryAggregationEventArgs(item, null));
         }

@@ -118,10 +118,10 @@ namespace MediaController.Utils
             pattern = pattern.Replace("(",@"\(");
             pattern = pattern.Replace(")",@"\)");
             // Other regex characters such as '.', '+' and '[' keep their regex meaning. The match
-            // is unanchored, so "BDP-*" becomes "BDP-.*" and also matches "XBDP-S1".
+            // is anchored at both ends, so "BDP-*" becomes "^BDP-.*$" and does not match "XBDP-S1".
             pattern = pattern.Replace("*", ".*");
             pattern = pattern.Replace("?", ".");
-            return Regex.IsMatch(s, pattern, RegexOptions.IgnoreCase);
+            return Regex.IsMatch(s, "^" + pattern + "$", RegexOptions.IgnoreCase);
         }
     }
 }

@@ -519,7 +519,9 @@ namespace MediaController.Utils
                     // Any failure while reading, such as malformed XML or a number that does not
                     // parse, overwrites the file with the current in-memory state. That state
                     // holds the values and list entries read before the failure and the defaults
-                    // for the rest; the unreadable file is not kept.
+                    // for the rest; the unreadable file is kept beside it with ".bak" added, so
+                    // the entries after the failure are not lost.
+                    File.Copy(AppSettingsFileName, AppSettingsFileName + ".bak", true);
                     SaveSettings();
                 }
             }

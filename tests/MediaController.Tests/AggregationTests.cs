@@ -54,14 +54,17 @@ namespace MediaController.Tests
         public void StopAggregationEndsTheScanAfterItsPage()
         {
             Server big = manager.FindByUDN("uuid:server-big");
+            Server a = manager.FindByUDN("uuid:server-a");
             aggregation.StartAggregation(big);
+            aggregation.StartAggregation(a);
             Assert.True(firstItem.WaitOne(10000));
             ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(300); gate.Set(); });
             aggregation.StopAggregation(big, false);
 
-            Assert.False(aggregation.IsProcessing());
-            Assert.Equal(200, added.Count);
-            Assert.Equal(0, updates);
+            // The stopped worker hands on to the server waiting in the queue.
+            WaitUntil(() => updates == 1 && !aggregation.IsProcessing());
+            Assert.Equal(200, added.Count(i => i.Server == big));
+            Assert.Equal(new[] { "Alpha", "Beta" }, added.Where(i => i.Server == a).Select(i => i.Title));
         }
 
         [Fact]
