@@ -7,7 +7,7 @@ namespace MediaController.MediaServer
 
     using LibraryContainer = MediaController.Common.LibraryContainer;
     using UPNPAVTOOLKITlib;
-    using Utils = MediaController.Utils.Helper;
+    using Helper = MediaController.Utils.Helper;
 
     /// <summary>
     /// Wraps one UPnP media server device. ServerManager and UniqueDeviceName must be set before
@@ -16,18 +16,18 @@ namespace MediaController.MediaServer
     public class Server : IDisposable
     {
         private bool disposed;
-        private IServerManager _serverManger;
+        private IServerManager _serverManager;
         private ContentDirectoryClass ContentDirectory { get; set; }
         public IServerManager ServerManager
         {
             get
             {
-                return _serverManger;
+                return _serverManager;
             }
 
             set
             {
-                _serverManger = value;
+                _serverManager = value;
             }
         }
 
@@ -60,9 +60,7 @@ namespace MediaController.MediaServer
                 return ContentDirectory;
             }
 
-            ContentDirectoryClass cd = null;
-
-            cd = new ContentDirectoryClass();
+            ContentDirectoryClass cd = new ContentDirectoryClass();
             cd.Init(InternalDevice);
             ContentDirectory = cd;
             return ContentDirectory;
@@ -137,7 +135,7 @@ namespace MediaController.MediaServer
                         containerListResult = containerListResult.Replace("xmlns:upnp=\"urn:schemas-upnp-org:metadata-1-0/upnp/\"", "xmlns:upnp=\"urn:schemas-upnp-org:metadata-1-0/upnp/\" xmlns:dlna=\"urn:schemas-upnp-org:metadata-1-5/dlna/\"");
                     }
 
-                    DestinationObjectList.Init(Utils.SanitizeDIDLLiteString(containerListResult));
+                    DestinationObjectList.Init(Helper.SanitizeDIDLLiteString(containerListResult));
 
                     foreach (IUPnPObject DestinationObject in DestinationObjectList)
                     {
@@ -180,8 +178,8 @@ namespace MediaController.MediaServer
                 contentDirectory = GetContentDirectory();
 
                 var containerListResult = string.Empty;
-                uint containerListRequested = 0;
                 uint containerListReturned = 0;
+                uint containerListTotal = 0;
                 uint containerListUpdateID = 0;
                 uint startingindex = 0;
 
@@ -201,8 +199,8 @@ namespace MediaController.MediaServer
                                 200,
                                 string.Empty,
                                 ref containerListResult,
-                                ref containerListRequested,
                                 ref containerListReturned,
+                                ref containerListTotal,
                                 ref containerListUpdateID);
                         }
                     }
@@ -213,12 +211,12 @@ namespace MediaController.MediaServer
                     }
 
                     // This count is the number of items this page returned; zero ends paging.
-                    if (containerListRequested == 0)
+                    if (containerListReturned == 0)
                     {
                         break;
                     }
 
-                    startingindex = startingindex + containerListRequested;
+                    startingindex = startingindex + containerListReturned;
                     totalBytes += containerListResult.Length;
                     var DestinationObjectList = new UPnPObjectCollectionClass();
 
@@ -227,12 +225,10 @@ namespace MediaController.MediaServer
                         containerListResult = containerListResult.Replace("xmlns:upnp=\"urn:schemas-upnp-org:metadata-1-0/upnp/\"", "xmlns:upnp=\"urn:schemas-upnp-org:metadata-1-0/upnp/\" xmlns:dlna=\"urn:schemas-upnp-org:metadata-1-5/dlna/\"");
                     }
 
-                    DestinationObjectList.Init(Utils.SanitizeDIDLLiteString(containerListResult));
+                    DestinationObjectList.Init(Helper.SanitizeDIDLLiteString(containerListResult));
 
                     foreach (IUPnPObject DestinationObject in DestinationObjectList)
                     {
-
-                        var x = ContainerValidator.FromServer(InternalDevice).GetContainer(DestinationObject.Id);
 
                         if (ContainerValidator.FromServer(InternalDevice).IsValid(DestinationObject.Id))
                         {
@@ -267,8 +263,8 @@ namespace MediaController.MediaServer
                     contentDirectory = GetContentDirectory();
 
                     var containerListResult = string.Empty;
-                    uint containerListRequested = 0;
                     uint containerListReturned = 0;
+                    uint containerListTotal = 0;
                     uint containerListUpdateID = 0;
 
                     try
@@ -285,8 +281,8 @@ namespace MediaController.MediaServer
                                 1,
                                 string.Empty,
                                 ref containerListResult,
-                                ref containerListRequested,
                                 ref containerListReturned,
+                                ref containerListTotal,
                                 ref containerListUpdateID);
                         }
                     }
@@ -300,7 +296,7 @@ namespace MediaController.MediaServer
                     var DestinationObjectList = new UPnPObjectCollectionClass();
                     try
                     {
-                        DestinationObjectList.Init(Utils.SanitizeDIDLLiteString(containerListResult));
+                        DestinationObjectList.Init(Helper.SanitizeDIDLLiteString(containerListResult));
 
                         // Only the single fetched item is checked; if the validator rejects it, null
                         // is returned without looking further.
@@ -429,7 +425,7 @@ namespace MediaController.MediaServer
                     startingIndex = startingIndex + containerListCount;
                     var DestinationObjectList = new UPnPObjectCollectionClass();
 
-                    DestinationObjectList.Init(Utils.SanitizeDIDLLiteString(containerListResult));
+                    DestinationObjectList.Init(Helper.SanitizeDIDLLiteString(containerListResult));
 
                     foreach (IUPnPObject DestinationObject in DestinationObjectList)
                     {

@@ -81,13 +81,12 @@ namespace MediaController.MediaServer
 
         private Server CreateServer(UPnPDevice device, Guid intf)
         {
-            IUPnPDevice d = device;
             return new Server((UPNPAVTOOLKITlib.IUPnPDevice)device)
             {
                 ServerManager = this,
-                UniqueDeviceName = d.UniqueDeviceName,
-                Name = Helper.FormatFriendlyName(d.FriendlyName),
-                Description = d.Description,
+                UniqueDeviceName = device.UniqueDeviceName,
+                Name = Helper.FormatFriendlyName(device.FriendlyName),
+                Description = device.Description,
                 NetworkInterfaceAddress = Helper.GetIPAddressForInterface(intf),
                 IPAddress = Helper.GetDeviceIPAddress((UPNPAVTOOLKITlib.IUPnPDevice)device)
             };
