@@ -235,8 +235,8 @@ namespace MediaController.MediaRenderer
         public PlayListItemPosition GetCurrentTrackPosition(PlayListItem item)
         {
             uint track = 0;
-            Int32 relTime = 0;
             Int32 relCount = 0;
+            Int32 absCount = 0;
             string trackURI = string.Empty;
             string duration = string.Empty;
             string metaData = string.Empty;
@@ -257,7 +257,7 @@ namespace MediaController.MediaRenderer
                 {
                     transport.GetPositionInfo((uint)transportInstanceId,
                         ref track, ref duration, ref metaData, ref trackURI, ref relativeTime,
-                        ref absTime, ref relCount, ref relTime);
+                        ref absTime, ref relCount, ref absCount);
 
                 TimeSpan trackDuration = TimeSpan.Parse(duration);
                 // A zero duration from the device, e.g. "0:00:00", is replaced by the duration of
@@ -459,7 +459,7 @@ namespace MediaController.MediaRenderer
                 {
                     ushort volume=0;
                     rendererClass.GetVolume((uint)rendererInstanceId, "Master", ref volume);
-                    return (double)volume;
+                    return volume;
                 }
                 catch (SystemException e)
                 {
@@ -565,22 +565,22 @@ namespace MediaController.MediaRenderer
                         }
 
                         var metadata = string.Empty;
-                        ContentDirectoryClass xclass = new ContentDirectoryClass();
-                        xclass.Init(item.LibraryContainer.Server.InternalDevice);
+                        ContentDirectoryClass contentDirectory = new ContentDirectoryClass();
+                        contentDirectory.Init(item.LibraryContainer.Server.InternalDevice);
 
                         // Starts from the container's stored metadata. A successful Browse
                         // replaces it, and a failed Browse leaves it empty.
                         metadata = item.LibraryContainer.Metadata;
 
-                        uint dunno = 0;
-                        uint a = 0;
-                        uint b = 0;
+                        uint numberReturned = 0;
+                        uint totalMatches = 0;
+                        uint updateId = 0;
 
                         try
                         {
                             // BrowseMetadata with start 0 and count 1 returns the DIDL-Lite of
                             // this object alone.
-                            xclass.Browse(item.LibraryContainer.Id, "BrowseMetadata", "*", 0, 1, string.Empty, ref metadata, ref dunno, ref a, ref b);
+                            contentDirectory.Browse(item.LibraryContainer.Id, "BrowseMetadata", "*", 0, 1, string.Empty, ref metadata, ref numberReturned, ref totalMatches, ref updateId);
                         }
                         catch
                         {
@@ -595,7 +595,7 @@ namespace MediaController.MediaRenderer
                                             Helper.UrlCleanup(selectedResolution.Url), metadata.Replace("//127.0.0.1", "//" + renderer.NetworkInterfaceAddress.ToString()));
 
                             transport.SetAVTransportURI((uint)transportInstanceId,
-                                Helper.UrlCleanup(selectedResolution.Url).ToString(),
+                                Helper.UrlCleanup(selectedResolution.Url),
                                 metadata.Replace("//127.0.0.1", "//" + renderer.NetworkInterfaceAddress.ToString()));
                         }
                         catch
@@ -607,7 +607,7 @@ namespace MediaController.MediaRenderer
                             // again with empty metadata. A failure here goes to the outer catch
                             // and Play returns false.
                             transport.SetAVTransportURI((uint)transportInstanceId,
-                                Helper.UrlCleanup(selectedResolution.Url).ToString(), string.Empty);
+                                Helper.UrlCleanup(selectedResolution.Url), string.Empty);
                         }
 
                         // Kept for GetCurrentTrackPosition, for when the device reports a zero
@@ -978,27 +978,27 @@ namespace MediaController.MediaRenderer
 
                 // Collected into a list first, because removing elements while the XPath results
                 // are being enumerated would disturb the enumeration.
-                List<XElement> targetsForDeath = new List<XElement>();
+                List<XElement> resElements = new List<XElement>();
                 foreach (var res in xml.XPathSelectElements("/def:DIDL-Lite/def:item/def:res", xnm))
                 {
-                    targetsForDeath.Add(res);
+                    resElements.Add(res);
                 }
 
-                foreach (var res in targetsForDeath)
+                foreach (var res in resElements)
                 {
-                    bool IsEleted = false;
+                    bool isAllowed = false;
                     foreach (Resolution resolution in allowedResolutions)
                     {
                         //If the protocol info on the parsed media container
                         //is not supported by the renderer, remove it.
                         if (resolution.Protocol == res.Attribute("protocolInfo").Value)
                         {
-                            IsEleted = true;
+                            isAllowed = true;
                             break;
                         }
                     }
 
-                    if (!IsEleted)
+                    if (!isAllowed)
                         res.Remove();
                 }
 

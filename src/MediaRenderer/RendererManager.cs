@@ -35,13 +35,12 @@ namespace MediaController.MediaRenderer
 
             if (device != null)
             {
-                IUPnPDevice d = device;
                 Renderer renderer = new Renderer
                 {
                     InternalDevice = (UPNPAVTOOLKITlib.IUPnPDevice)device,
-                    UniqueDeviceName = d.UniqueDeviceName,
-                    Name = Helper.FormatFriendlyName(d.FriendlyName),
-                    Description = d.Description,
+                    UniqueDeviceName = device.UniqueDeviceName,
+                    Name = Helper.FormatFriendlyName(device.FriendlyName),
+                    Description = device.Description,
                     IPAddress = Helper.GetDeviceIPAddress((UPNPAVTOOLKITlib.IUPnPDevice)device)
                 };
 
@@ -49,7 +48,7 @@ namespace MediaController.MediaRenderer
                 // Indexer assignment replaces any existing entry for the same UDN.
                 lock (RendererMap)
                 {
-                    RendererMap[d.UniqueDeviceName] = renderer;
+                    RendererMap[device.UniqueDeviceName] = renderer;
                 }
                 return renderer;
             }            
