@@ -56,7 +56,7 @@ namespace MediaController.MediaServerAggregation
 
         private ILog logger = FileLogger.Instance;
 
-        MediaController.MediaServer.IServerManager tempManager = new MediaController.MediaServer.ServerManager();
+        IServerManager serverManager = new ServerManager();
 
         private string excludingClassString;
         private string[] excludingClasses = new string[0];
@@ -297,7 +297,7 @@ namespace MediaController.MediaServerAggregation
 
             bool retval = false;
 
-            string ToBrowseSpecifiedMetadata = string.Empty;
+            string resultMetadata = string.Empty;
             uint iStartingIndex = 0;
             uint cRequested = 200;
             uint cReturned = 0;
@@ -331,9 +331,9 @@ namespace MediaController.MediaServerAggregation
 
                     // The search excludes objects that carry a refID. So the reference branch
                     // further down is reached only if a server returns them anyway.
-                    string document_path_expression = "upnp:class derivedfrom \"" + targetID + "\" and @refID exists false";
+                    string searchCriteria = "upnp:class derivedfrom \"" + targetID + "\" and @refID exists false";
 
-                    contentDirectory.Search("0", document_path_expression, "*", iStartingIndex, cRequested, "+dc:title", ref ToBrowseSpecifiedMetadata, ref cReturned, ref cTotalMatches, ref cUpdateID);
+                    contentDirectory.Search("0", searchCriteria, "*", iStartingIndex, cRequested, "+dc:title", ref resultMetadata, ref cReturned, ref cTotalMatches, ref cUpdateID);
 
                 }
                 catch (System.Runtime.InteropServices.COMException ex)
@@ -346,7 +346,7 @@ namespace MediaController.MediaServerAggregation
                 try
                 {
                     objects = new UPnPObjectCollectionClass();
-                    string encodedMetadata = Helper.SanitizeDIDLLiteString(ToBrowseSpecifiedMetadata);
+                    string encodedMetadata = Helper.SanitizeDIDLLiteString(resultMetadata);
                     objects.Init(encodedMetadata);
                 }
                 catch (System.Runtime.InteropServices.COMException ex)
@@ -424,7 +424,7 @@ namespace MediaController.MediaServerAggregation
             string ret = string.Empty;
 
             string retParent = string.Empty;
-            string ToBrowseSpecifiedMetadata = string.Empty;
+            string resultMetadata = string.Empty;
             uint iStartingIndex = 0;
             uint cRequested = 1;
             uint cReturned = 0;
@@ -435,7 +435,7 @@ namespace MediaController.MediaServerAggregation
 
             try
             {
-                contentDirectory.Browse(targetID, "BrowseMetadata", "*", iStartingIndex, cRequested, "", ref ToBrowseSpecifiedMetadata, ref cReturned, ref cTotalMatches, ref cUpdateID);
+                contentDirectory.Browse(targetID, "BrowseMetadata", "*", iStartingIndex, cRequested, "", ref resultMetadata, ref cReturned, ref cTotalMatches, ref cUpdateID);
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {
@@ -444,7 +444,7 @@ namespace MediaController.MediaServerAggregation
             }
 
             UPnPObjectCollectionClass objects = new UPnPObjectCollectionClass();
-            objects.Init(Helper.SanitizeDIDLLiteString(ToBrowseSpecifiedMetadata));
+            objects.Init(Helper.SanitizeDIDLLiteString(resultMetadata));
             foreach (IUPnPObject obj in objects)
             {
                 if (obj.ParentID != "-1")
@@ -700,7 +700,7 @@ namespace MediaController.MediaServerAggregation
         {
             ThreadInfo ti = (ThreadInfo)param;
 
-            Server server = tempManager.FindByUDN(ti.MyServer.UniqueDeviceName);
+            Server server = serverManager.FindByUDN(ti.MyServer.UniqueDeviceName);
             if (server == null)
             {
                 ti.RaiseCompletedEvent();
@@ -711,8 +711,7 @@ namespace MediaController.MediaServerAggregation
 
             logger.Log(LogLevel.DEBUG, "LibraryAggregation.ThreadProc ... started [{0}]", ti.MyServer.InternalDevice.FriendlyName);
 
-            LibraryCollection collection = null;
-            collection = new LibraryCollection();
+            LibraryCollection collection = new LibraryCollection();
             collection.Parent = totalCollection;
             // result is still false here, so the scan always runs and isCacheExists is passed as
             // false. Every found item therefore goes through AddItem rather than UpdateItem.
@@ -742,7 +741,7 @@ namespace MediaController.MediaServerAggregation
             ThreadInfo ti;
             lock (threadList)
             {
-                ti = threadList.FirstOrDefault(ts => ts.Equals((ThreadInfo)sender));
+                ti = threadList.FirstOrDefault(ts => ts.Equals(sender));
                 if (ti != null)
                 {
                     threadList.Remove(ti);

@@ -265,7 +265,7 @@ namespace MediaController.MediaServerAggregation
         public bool UniqueItem(LibraryContainer item)
         {
             // Uniqueness is judged by UniqueTag, not by Id, with a linear scan.
-            return Items.FirstOrDefault(lc => lc.UniqueTag.Equals(item.UniqueTag)) == null ? true : false;
+            return Items.FirstOrDefault(lc => lc.UniqueTag.Equals(item.UniqueTag)) == null;
         }
 
         /// <summary>
