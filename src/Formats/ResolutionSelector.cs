@@ -53,8 +53,7 @@ namespace MediaController.Formats
 
             logger.Log(LogLevel.DEBUG, "ProtoSinkInfo {0}", renderer.ProtocolSinkInfo);
 
-            int i;
-            for (i = 0; i < availableForSystem.Count; i++)
+            for (int i = 0; i < availableForSystem.Count; i++)
             {
                 logger.Log(LogLevel.DEBUG, "AvailableResolutions {0},{1} \n", i, availableForSystem[i]);
             }
@@ -118,8 +117,7 @@ namespace MediaController.Formats
                 }
             }
 
-            Resolution bestRes = selected[0];
-            return bestRes;
+            return selected[0];
         }
     }
 }

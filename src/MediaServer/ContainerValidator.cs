@@ -30,10 +30,10 @@ namespace MediaController.MediaServer
             // Now build the set of Validators
             foreach (Type t in types)
             {
-                Object[] UPnP = t.GetCustomAttributes(typeof(ContainerValidatorAttribute), true);
-                if (UPnP != null)
+                Object[] attributes = t.GetCustomAttributes(typeof(ContainerValidatorAttribute), true);
+                if (attributes != null)
                 {
-                    foreach (ContainerValidatorAttribute fmt in UPnP)
+                    foreach (ContainerValidatorAttribute fmt in attributes)
                     {
                         // One instance is created per attribute, so a class with two attributes
                         // gets two separate instances, each loading its own settings.

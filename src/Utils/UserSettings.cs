@@ -397,7 +397,7 @@ namespace MediaController.Utils
             RendererConfigList.Add(new DeviceConfig
             {
                 UniqueDeviceName = LocalPlayerUDN,
-                DisplayName = (string)ResourceDictionaryUtil.Resources["LocalPlayerNameText"],
+                DisplayName = ResourceDictionaryUtil.Resources["LocalPlayerNameText"],
                 IsMarked = false,
                 Type = RendererType.LOCAL.ToString()
             });
